@@ -276,7 +276,7 @@ namespace ZenteBex {
                 }
             };
             // The list cannot be cleared while a print run is using it.
-            clear.Click += delegate { if (worker == null) { items.Clear(); Fill(); } };
+            clear.Click += delegate { if (worker == null) { items.Clear(); Fill(); Summary(); } };
             up.Click += delegate { MoveSel(-1); };
             down.Click += delegate { MoveSel(1); };
             del.Click += delegate { Remove(); };
@@ -335,8 +335,8 @@ namespace ZenteBex {
             // After the remove the list is one shorter, so the target may equal Count. Min keeps
             // the insert in range.
             items.Insert(Math.Min(to, items.Count), it);
-            order.SelectedIndex = 2; // 動かしたら手で並べと みなす
             Renumber();
+            order.SelectedIndex = 2; // 動かしたら手で並べと みなす
             Fill(it);
         }
 
@@ -415,9 +415,10 @@ namespace ZenteBex {
                 items[i] = items[i + d];
                 items[i + d] = t;
             }
-            // A manual move switches to added order, and Renumber makes that order stick.
-            order.SelectedIndex = 2;
+            // A manual move switches to added order. Renumber comes first, so the re-sort that
+            // the switch starts keeps this order.
             Renumber();
+            order.SelectedIndex = 2;
             Fill(sel.ToArray());
         }
         void Remove() {
