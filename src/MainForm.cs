@@ -603,9 +603,10 @@ namespace ZenteBex {
                     doc.PrinterSettings.PrintToFile = true;
                     doc.PrinterSettings.PrintFileName = Path.Combine(job.ToFile, name + ".pdf");
                 }
-                // Copies are capped at the driver's maximum. The value is at most 99, so the short
-                // cast always fits.
-                doc.PrinterSettings.Copies = (short)Math.Min(copies, doc.PrinterSettings.MaximumCopies);
+                // Copies are capped at the driver's maximum where it gives one (Mono gives 0 for
+                // CUPS queues). The value is at most 99, so the short cast always fits.
+                int most = doc.PrinterSettings.MaximumCopies;
+                doc.PrinterSettings.Copies = (short)(most > 0 ? Math.Min(copies, most) : copies);
                 doc.PrinterSettings.Collate = true;
                 // Separators stay single-sided so each remains one separate sheet.
                 if (job.Duplex && doc.PrinterSettings.CanDuplex && !(p is Separator))

@@ -82,6 +82,15 @@ namespace ZenteBex.Tests
                     w.Column(1));
                 Assert.Equal(new[] { "文字", "文字", "文字", "Word", "Excel", "画像", "PowerPoint", "PDF", "そのほか" },
                     w.Column(2));
+                // The file dialog is given a full path and its default button pressed.
+                string i = Window.Lines(Window.Folder(), "i.txt", 1);
+                Window.OnDialog(d => {
+                    Window.All(d).OfType<ComboBox>().First(c => c.Visible && c.Enabled && c.DropDownStyle == ComboBoxStyle.DropDown).Text = i;
+                    d.AcceptButton.PerformClick();
+                });
+                w.Button("＋ ファイルを選ぶ").PerformClick();
+                Window.Until(() => !w.Column(3).Contains("…"));
+                Assert.Equal("i.txt", w.Column(1).Last());
             }
         }
 
@@ -184,6 +193,22 @@ namespace ZenteBex.Tests
             }
         }
 
+        [Fact]
+        public void J5_AHundredPagesOrMoreAskFirst()
+        {
+            string outDir = Window.Folder();
+            using (var w = new Window())
+            {
+                w.Add(Window.Lines(Window.Folder(), "a.txt", 68 * 100));
+                string asked = null;
+                Window.OnDialog(d => { asked = d.Text; d.Close(); });
+                PrintToFiles(outDir, w.Print);
+                Assert.Equal("ネコまとめ印刷", asked);
+                Assert.Equal("", w.Column(4)[0]);
+                Assert.Empty(Directory.GetFiles(outDir));
+            }
+        }
+
         /// <summary>A small PDF with the given number of pages.</summary>
         static string Pdf(string path, int pages)
         {
@@ -207,22 +232,24 @@ namespace ZenteBex.Tests
         }
 
         [Fact]
-        public void J6_PdfsPrintThroughSumatraToCups()
+        public void J5_J6_TextAndPdfsReachTheCupsQueue()
         {
             string name = "j6-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             string outDir = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "PDF");
+            Func<string[]> made = () => Directory.Exists(outDir) ? Directory.GetFiles(outDir) : new string[0];
+            string[] before = made();
             using (var w = new Window())
             {
-                w.Add(Pdf(Path.Combine(Window.Folder(), name + ".pdf"), 2));
-                Assert.Equal("1 個・約 2 ページ", w.Info);
+                string dir = Window.Folder();
+                w.Add(Pdf(Path.Combine(dir, name + ".pdf"), 2), Window.Lines(dir, "b.txt", 1));
+                Assert.Equal("2 個・約 3 ページ", w.Info);
                 w.Print();
-                Assert.Equal("✓ 印刷に送りました", w.Column(4)[0]);
-                // cups-pdf writes the job into the user's PDF folder.
-                string done = null;
-                Window.Until(() => Directory.Exists(outDir) &&
-                    (done = Directory.GetFiles(outDir, name + "*.pdf").FirstOrDefault()) != null);
+                Assert.Equal(new[] { "✓ 印刷に送りました", "✓ 印刷に送りました" }, w.Column(4));
+                // cups-pdf writes each job into the user's PDF folder.
+                Window.Until(() => made().Except(before).Count() == 2);
                 Thread.Sleep(1000);
-                Assert.Equal(2, Logic.EstimatePages(done, Kind.Pdf, File.ReadAllBytes));
+                string pdf = made().Except(before).Single(f => Path.GetFileName(f).StartsWith(name));
+                Assert.Equal(2, Logic.EstimatePages(pdf, Kind.Pdf, File.ReadAllBytes));
             }
         }
 
