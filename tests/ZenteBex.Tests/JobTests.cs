@@ -194,16 +194,20 @@ namespace ZenteBex.Tests
         }
 
         [Fact]
-        public void J5_AHundredPagesOrMoreAskFirst()
+        public void J5_AHundredPagesOrMoreAskFirstAndNoPrinterIsSaid()
         {
             string outDir = Window.Folder();
             using (var w = new Window())
             {
                 w.Add(Window.Lines(Window.Folder(), "a.txt", 68 * 100));
-                string asked = null;
-                Window.OnDialog(d => { asked = d.Text; d.Close(); });
-                PrintToFiles(outDir, w.Print);
-                Assert.Equal("ネコまとめ印刷", asked);
+                foreach (int printer in new[] { 0, -1 })
+                {
+                    w.Get<ComboBox>("printer").SelectedIndex = printer;
+                    string asked = null;
+                    Window.OnDialog(d => { asked = d.Text; d.Close(); });
+                    PrintToFiles(outDir, w.Print);
+                    Assert.Equal("ネコまとめ印刷", asked);
+                }
                 Assert.Equal("", w.Column(4)[0]);
                 Assert.Empty(Directory.GetFiles(outDir));
             }
