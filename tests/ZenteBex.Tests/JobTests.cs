@@ -51,9 +51,8 @@ namespace ZenteBex.Tests
             MainForm f = null;
             Window.Until(() => (f = Application.OpenForms.OfType<MainForm>().FirstOrDefault()) != null);
             var lv = (ListView)typeof(MainForm).GetField("lv", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
-            string rows = "";
-            Window.Until(() => (rows = (string)f.Invoke(new Func<string>(() =>
-                string.Join("|", lv.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text + " " + i.SubItems[3].Text))))) == "a.txt 1");
+            Window.Until(() => (string)f.Invoke(new Func<string>(() =>
+                string.Join("|", lv.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text + " " + i.SubItems[3].Text)))) == "a.txt 1");
             f.Invoke(new Action(f.Close));
             Assert.True(t.Join(10000));
         }
