@@ -81,12 +81,7 @@ namespace ZenteBex.Tests
                     w.Column(1));
                 Assert.Equal(new[] { "文字", "文字", "文字", "Word", "Excel", "画像", "PowerPoint", "PDF", "そのほか" },
                     w.Column(2));
-                // The file dialog is given a full path and its default button pressed.
-                string i = Window.Lines(Window.Folder(), "i.txt", 1);
-                Window.OnDialog(d => {
-                    Window.All(d).OfType<ComboBox>().First(c => c.Visible && c.Enabled && c.DropDownStyle == ComboBoxStyle.DropDown).Text = i;
-                    d.AcceptButton.PerformClick();
-                });
+                Window.ChooseFile(Window.Lines(Window.Folder(), "i.txt", 1));
                 w.Button("＋ ファイルを選ぶ").PerformClick();
                 Window.Until(() => !w.Column(3).Contains("…"));
                 Assert.Equal("i.txt", w.Column(1).Last());
@@ -306,11 +301,7 @@ namespace ZenteBex.Tests
                 Assert.Equal("まだ印刷していません", w.Info);
                 w.Add(Window.Lines(dir, "a,b.txt", 1), Junk(dir, "c.xyz"));
                 PrintToFiles(Window.Folder(), w.Print);
-                // The save dialog is given a full path and its default button pressed.
-                Window.OnDialog(d => {
-                    Window.All(d).OfType<ComboBox>().First(c => c.Text.EndsWith(".csv")).Text = csv;
-                    d.AcceptButton.PerformClick();
-                });
+                Window.ChooseFile(csv);
                 w.Button("記録を保存").PerformClick();
                 Assert.Equal("記録を保存しました（Excel で開けます）", w.Info);
                 byte[] b = File.ReadAllBytes(csv);

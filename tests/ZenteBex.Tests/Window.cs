@@ -81,6 +81,15 @@ namespace ZenteBex.Tests
             t.Start();
         }
 
+        /// <summary>Types a full path into the next file dialog and presses its default button.</summary>
+        public static void ChooseFile(string path)
+        {
+            OnDialog(d => {
+                All(d).OfType<ComboBox>().First(c => c.Visible && c.Enabled && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+                d.AcceptButton.PerformClick();
+            });
+        }
+
         public static void Until(Func<bool> done, int seconds = 60)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
