@@ -67,6 +67,8 @@ namespace ZenteBex {
                 try { frames = img.GetFrameCount(FrameDimension.Page); } catch (Exception) { frames = 1; }
             }
             public override bool Landscape(int page) {
+                // Size is that of the active frame, so the page's own frame is selected first.
+                if (frames > 1) img.SelectActiveFrame(FrameDimension.Page, page);
                 return Logic.WantLandscape(img.Size);
             }
             public override bool Draw(Graphics g, Rectangle area, int page) {
@@ -466,10 +468,10 @@ namespace ZenteBex {
             int pages = on.Where(delegate(Item i) { return i.Pages > 0; })
                 .Sum(delegate(Item i) { return i.Pages; });
             int unknown = on.Count(delegate(Item i) { return i.Pages <= 0; });
-            // Separators add one sheet per file, and everything is multiplied by the copies. Files
-            // with an unknown count are left out. 3 files with 10 pages in all, separators on and
-            // 2 copies gives (10 + 3) × 2 = 26.
-            int total = (pages + (sep.Checked ? on.Count : 0)) * (int)copies.Value;
+            // The pages are multiplied by the copies, and separators add one sheet per file, as
+            // each is printed once. Files with an unknown count are left out. 3 files with 10
+            // pages in all, separators on and 2 copies gives 10 × 2 + 3 = 23.
+            int total = pages * (int)copies.Value + (sep.Checked ? on.Count : 0);
             info.Text = on.Count + " 個・約 " + total + " ページ" +
                 (unknown > 0 ? "＋わからない物 " + unknown + " 個" : "");
             go.Enabled = true;

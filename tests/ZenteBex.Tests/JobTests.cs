@@ -99,7 +99,7 @@ namespace ZenteBex.Tests
                 Assert.Equal("3 個・約 4 ページ＋わからない物 1 個", w.Info);
                 w.Get<CheckBox>("sep").Checked = true;
                 w.Get<NumericUpDown>("copies").Value = 2;
-                Assert.Equal("3 個・約 14 ページ＋わからない物 1 個", w.Info);
+                Assert.Equal("3 個・約 11 ページ＋わからない物 1 個", w.Info);
             }
         }
 
@@ -131,19 +131,20 @@ namespace ZenteBex.Tests
                 Call(w.Form, typeof(Control), "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.Down));
                 Assert.Equal(new[] { "b9.png", "b10.txt", "a.pdf" }, w.Column(1));
 
-                // A row dragged onto the first row takes its place.
+                // A row dragged onto the first row takes its place, also from name order.
+                order.SelectedIndex = 0;
                 var first = w.List.PointToScreen(w.List.Items[0].Bounds.Location);
                 var drag = new DragEventArgs(new DataObject(w.List.Items[2]), 0, first.X + 2, first.Y + 2,
                     DragDropEffects.Move, DragDropEffects.Move);
                 Call(w.List, typeof(ListView), "OnDragDrop", drag);
-                Assert.Equal(new[] { "a.pdf", "b9.png", "b10.txt" }, w.Column(1));
+                Assert.Equal(new[] { "b10.txt", "a.pdf", "b9.png" }, w.Column(1));
 
                 w.List.Items[0].Checked = false;
                 Assert.StartsWith("2 個・", w.Info);
                 w.List.SelectedItems.Clear();
                 w.List.Items[1].Selected = true;
                 w.Button("✕").PerformClick();
-                Assert.Equal(new[] { "a.pdf", "b10.txt" }, w.Column(1));
+                Assert.Equal(new[] { "b10.txt", "b9.png" }, w.Column(1));
                 w.Button("空にする").PerformClick();
                 Assert.Empty(w.Column(1));
                 Assert.Equal("ファイルやフォルダをここにドラッグ", w.Info);
