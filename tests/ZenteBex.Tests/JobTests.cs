@@ -41,7 +41,7 @@ namespace ZenteBex.Tests
         }
 
         [Fact]
-        public void J1_StartShowsTheWindowAndAddsTheGivenPaths()
+        public void StartShowsTheWindowAndAddsTheGivenPaths()
         {
             string a = Window.Lines(Window.Folder(), "a.txt", 3);
             MethodInfo main = typeof(MainForm).Assembly.GetType("ZenteBex.Program")
@@ -58,7 +58,7 @@ namespace ZenteBex.Tests
         }
 
         [Fact]
-        public void J2_FoldersAndDropsAddEachFileOnceWithItsKindAndNoJunk()
+        public void FoldersAndDropsAddEachFileOnceWithItsKindAndNoJunk()
         {
             string dir = Window.Folder(), sub = Path.Combine(dir, "sub");
             Directory.CreateDirectory(sub);
@@ -89,7 +89,7 @@ namespace ZenteBex.Tests
         }
 
         [Fact]
-        public void J3_TheInfoLineCountsPagesCopiesAndSeparators()
+        public void TheInfoLineCountsPagesCopiesAndSeparators()
         {
             string dir = Window.Folder();
             using (var w = new Window())
@@ -104,7 +104,7 @@ namespace ZenteBex.Tests
         }
 
         [Fact]
-        public void J4_OrderChoicesMovesAndRemovalsArrangeTheList()
+        public void OrderChoicesMovesAndRemovalsArrangeTheList()
         {
             string dir = Window.Folder();
             string b10 = Window.Lines(dir, "b10.txt", 1), a = Junk(dir, "a.pdf"), b9 = Window.Picture(dir, "b9.png", 2, 2);
@@ -153,7 +153,7 @@ namespace ZenteBex.Tests
         }
 
         [Fact]
-        public void J5_ImagesAndTextPrintWithSeparatorsAndRowsEndTicked()
+        public void ImagesAndTextPrintWithSeparatorsAndRowsEndTicked()
         {
             string dir = Window.Folder(), outDir = Window.Folder();
             using (var w = new Window())
@@ -172,7 +172,7 @@ namespace ZenteBex.Tests
         }
 
         [Fact]
-        public void J5_ASecondClickStopsAfterTheCurrentFile()
+        public void ASecondClickStopsAfterTheCurrentFile()
         {
             string dir = Window.Folder();
             using (var w = new Window())
@@ -189,7 +189,7 @@ namespace ZenteBex.Tests
         }
 
         [Fact]
-        public void J5_AHundredPagesOrMoreAskFirstAndNoPrinterIsSaid()
+        public void AHundredPagesOrMoreAskFirstAndNoPrinterIsSaid()
         {
             string outDir = Window.Folder();
             using (var w = new Window())
@@ -231,7 +231,7 @@ namespace ZenteBex.Tests
         }
 
         [Fact]
-        public void J5_J6_TextAndPdfsReachTheCupsQueue()
+        public void TextAndPdfsReachTheCupsQueue()
         {
             string name = "j6-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             string outDir = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "PDF");
@@ -253,7 +253,7 @@ namespace ZenteBex.Tests
         }
 
         [Fact]
-        public void J7_J8_J12_WindowsHostsFailHereAndOnlyFailedRowsStayChecked()
+        public void WindowsHostsFailHereAndOnlyFailedRowsStayChecked()
         {
             string dir = Window.Folder();
             using (var w = new Window())
@@ -272,7 +272,7 @@ namespace ZenteBex.Tests
         }
 
         [Fact]
-        public void J9_PreviewShowsTheSelectedOrFirstPrintableFile()
+        public void PreviewShowsTheSelectedOrFirstPrintableFile()
         {
             string dir = Window.Folder();
             using (var w = new Window())
@@ -293,7 +293,7 @@ namespace ZenteBex.Tests
         }
 
         [Fact]
-        public void J10_TheRecordIsSavedAsCsvWithARowForEachPrintedFile()
+        public void TheRecordIsSavedAsCsvWithARowForEachPrintedFile()
         {
             string dir = Window.Folder(), csv = Path.Combine(Window.Folder(), "record.csv");
             using (var w = new Window())
@@ -316,7 +316,7 @@ namespace ZenteBex.Tests
         }
 
         [Fact]
-        public void J11_SettingsAreSavedOnChangeAndLoadedAtStart()
+        public void SettingsAreSavedOnChangeAndLoadedAtStart()
         {
             using (var w = new Window())
             {
