@@ -1,16 +1,21 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace ZenteBex
 {
     static class Program
     {
-        [System.Runtime.InteropServices.DllImport("user32.dll", CharSet=System.Runtime.InteropServices.CharSet.Unicode)]
+        [DllImport("user32.dll", CharSet=CharSet.Unicode)]
         static extern bool SetProcessDpiAwarenessContext(IntPtr new_value);
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError=true)]
+        [DllImport("kernel32.dll", SetLastError=true)]
         static extern bool SetProcessWorkingSetSize(IntPtr proc, IntPtr min, IntPtr max);
 
         // 使い終わった確保領域を OS へ返す。無効でも問題なし。
@@ -21,7 +26,7 @@ namespace ZenteBex
                 GC.Collect();
                 // Passing -1 for both sizes asks Windows to trim the working set, releasing memory
                 // after the collection.
-                SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle,
+                SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle,
                     new IntPtr(-1), new IntPtr(-1));
             }
             catch (Exception) { }
@@ -30,7 +35,7 @@ namespace ZenteBex
         [STAThread]
         static void Main(string[] args)
         {
-            try { System.IO.Directory.CreateDirectory(System.IO.Path.Combine(
+            try { Directory.CreateDirectory(Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SolsavikTools")); }
             catch (Exception) { }
             // -4 is passed to ask for per-monitor DPI awareness; on Windows versions without this
@@ -57,7 +62,7 @@ namespace ZenteBex
                 // dynamic is used so the COM shell object can be called with no interop assembly;
                 // any failure, including a missing ProgID, returns false.
                 dynamic shell = Activator.CreateInstance(wsh);
-                dynamic lnk = shell.CreateShortcut(System.IO.Path.Combine(sendTo, "ネコまとめ印刷.lnk"));
+                dynamic lnk = shell.CreateShortcut(Path.Combine(sendTo, "ネコまとめ印刷.lnk"));
                 lnk.TargetPath = Application.ExecutablePath;
                 lnk.IconLocation = Application.ExecutablePath + ",0";
                 lnk.Description = "ファイルをまとめて印刷";
@@ -81,7 +86,7 @@ namespace ZenteBex
 
         public static Kind KindOf(string path)
         {
-            var x = (System.IO.Path.GetExtension(path) ?? "").ToLowerInvariant();
+            var x = (Path.GetExtension(path) ?? "").ToLowerInvariant();
             if (IMG.Contains(x)) return Kind.Image;
             if (TXT.Contains(x)) return Kind.Text;
             if (x == ".pdf") return Kind.Pdf;
@@ -109,8 +114,8 @@ namespace ZenteBex
         // ~$ はOfficeを開いている間にできる鍵の中身。
         public static bool Skip(string path)
         {
-            var n = System.IO.Path.GetFileName(path) ?? "";
-            var x = (System.IO.Path.GetExtension(path) ?? "").ToLowerInvariant();
+            var n = Path.GetFileName(path) ?? "";
+            var x = (Path.GetExtension(path) ?? "").ToLowerInvariant();
             if (n.StartsWith("~$") || n.StartsWith(".") || n.Equals("Thumbs.db", StringComparison.OrdinalIgnoreCase) ||
                 n.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)) return true;
             // Shortcuts, programs, scripts, archives and installers are never put on the list to
@@ -120,10 +125,10 @@ namespace ZenteBex
         }
 
         // 受け取ったものの中身を名簿に入る形へ。フォルダは中の印刷できるファイルだけに、重複は一つに。
-        public static System.Collections.Generic.List<string> Expand(System.Collections.Generic.IEnumerable<string> paths,
-            Func<string, bool> isDir, Func<string, System.Collections.Generic.IEnumerable<string>> list)
+        public static List<string> Expand(IEnumerable<string> paths,
+            Func<string, bool> isDir, Func<string, IEnumerable<string>> list)
         {
-            var outp = new System.Collections.Generic.List<string>();
+            var outp = new List<string>();
             foreach (var p in paths)
             {
                 if (isDir(p))
@@ -140,7 +145,7 @@ namespace ZenteBex
             // Duplicates are dropped keeping the first occurrence, ignoring case, so a file
             // dropped directly and also found inside a dropped folder appears once, at its first
             // position.
-            var seen = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             return outp.Where(seen.Add).ToList();
         }
 
@@ -193,7 +198,7 @@ namespace ZenteBex
             {
                 if (k == Kind.Image)
                 {
-                    if (System.IO.Path.GetExtension(path).ToLowerInvariant().StartsWith(".tif")) return 1;
+                    if (Path.GetExtension(path).ToLowerInvariant().StartsWith(".tif")) return 1;
                     return 1;
                 }
                 if (k == Kind.Pdf)
@@ -202,13 +207,13 @@ namespace ZenteBex
                     string s = Encoding.ASCII.GetString(b);
                     // The lookahead keeps "/Type /Pages" (the page tree node) from being counted
                     // as a page.
-                    int n = System.Text.RegularExpressions.Regex.Matches(s, @"/Type\s*/Page(?![a-zA-Z])").Count;
+                    int n = Regex.Matches(s, @"/Type\s*/Page(?![a-zA-Z])").Count;
                     // When no page objects are found in readable text, the largest "/Count" value
                     // is used instead, since the root page tree's count covers all pages; if
                     // neither matches, 0 is returned.
                     if (n == 0)
                     {
-                        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(s, @"/Count\s+(\d+)"))
+                        foreach (Match m in Regex.Matches(s, @"/Count\s+(\d+)"))
                             n = Math.Max(n, int.Parse(m.Groups[1].Value));
                     }
                     return n;
@@ -266,15 +271,15 @@ namespace ZenteBex
         /// 文字列を横幅で折り返す。
         /// 全角を 2 数えるので、あふれて切れない。
         /// </summary>
-        public static System.Collections.Generic.List<string> Wrap(string text, int cols)
+        public static List<string> Wrap(string text, int cols)
         {
-            var outp = new System.Collections.Generic.List<string>();
+            var outp = new List<string>();
             var logical = text.Replace("\r\n", "\n").Replace('\r', '\n');
             foreach (var ln in logical.Split('\n'))
             {
                 // Tabs here become 4 spaces, matching the width of 4 that Width gives them.
                 var s = ln.Replace("\t", "    ");
-                var sb = new System.Text.StringBuilder();
+                var sb = new StringBuilder();
                 int w = 0;
                 foreach (char ch in s)
                 {
@@ -292,7 +297,7 @@ namespace ZenteBex
         }
 
         // 記録 CSV
-        public static string LogCsv(System.Collections.Generic.IEnumerable<string[]> rows)
+        public static string LogCsv(IEnumerable<string[]> rows)
         {
             var sb = new StringBuilder("日時,ファイル,種類,ページ見込み,部数,プリンター,結果\r\n");
             foreach (var r in rows) sb.Append(string.Join(",", r.Select(Cell))).Append("\r\n");
@@ -307,7 +312,7 @@ namespace ZenteBex
         }
 
         // 並べ替え（0=ファイル名・1=更新日時・2=追加順・それ以外=種類）
-        public static System.Collections.Generic.List<T> Sort<T>(System.Collections.Generic.List<T> items, int how,
+        public static List<T> Sort<T>(List<T> items, int how,
             Func<T, string> name, Func<T, DateTime> date, Func<T, int> added, Func<T, Kind> kind)
         {
             var outp = items.ToList();
