@@ -660,11 +660,11 @@ namespace ZenteBex {
 
         void Shell(Job job, Item it) {
             // 関連付けたアプリに印刷させる。PDF は SumatraPDF があれば使う
-            string sr = it.Kind == Kind.Pdf ? Sumatra() : null;
-            if (sr != null) {
+            string sumatra = it.Kind == Kind.Pdf ? Sumatra() : null;
+            if (sumatra != null) {
                 string args = "-print-to \"" + job.Printer + "\" -print-settings \"" + job.Copies + "x" +
                     (job.Duplex ? ",duplex" : "") + "\" -silent -exit-when-done \"" + it.Path + "\"";
-                using (Process x = Process.Start(new ProcessStartInfo(sr, args) {
+                using (Process x = Process.Start(new ProcessStartInfo(sumatra, args) {
                         UseShellExecute = false, CreateNoWindow = true })) {
                     // Two minutes are allowed per PDF. A timeout or a non-zero exit code marks the
                     // file as failed.
@@ -681,11 +681,11 @@ namespace ZenteBex {
             try { verbs = si.Verbs; } catch (Exception) { verbs = new string[0]; }
             // The plain "print" verb always goes to the default printer, so it is used only when
             // that printer is the chosen one.
-            bool mine = job.Printer == new PrinterSettings().PrinterName;
+            bool toDefault = job.Printer == new PrinterSettings().PrinterName;
             if (verbs.Contains("printto", StringComparer.OrdinalIgnoreCase)) {
                 si.Verb = "printto";
                 si.Arguments = "\"" + job.Printer + "\"";
-            } else if (verbs.Contains("print", StringComparer.OrdinalIgnoreCase) && mine) {
+            } else if (verbs.Contains("print", StringComparer.OrdinalIgnoreCase) && toDefault) {
                 si.Verb = "print";
             } else if (verbs.Contains("print", StringComparer.OrdinalIgnoreCase)) {
                 // ふだん使うプリンター以外に送る方法がないアプリ
@@ -718,14 +718,14 @@ namespace ZenteBex {
                     a = job.Ppt = job.Ppt ?? Activator.CreateInstance(Type.GetTypeFromProgID("PowerPoint.Application"));
             } catch (Exception) { return false; }
             // ふだん使うプリンター以外は、既定の書き換えを避けて印刷先だけ切り替える
-            bool mine = job.Printer == new PrinterSettings().PrinterName;
+            bool toDefault = job.Printer == new PrinterSettings().PrinterName;
             dynamic app2 = a;
             if (app == "Word") {
                 app2.Visible = false;
                 app2.DisplayAlerts = 0;
                 // DoNotSetAsSysDefault switches Word's printer without changing the Windows
                 // default printer.
-                if (!mine) app2.WordBasic.FilePrintSetup(Printer: job.Printer, DoNotSetAsSysDefault: 1);
+                if (!toDefault) app2.WordBasic.FilePrintSetup(Printer: job.Printer, DoNotSetAsSysDefault: 1);
                 // The third argument opens the file read-only.
                 dynamic doc = app2.Documents.Open(it.Path, false, true, false);
                 // The document is always closed without saving, even when printing throws.
@@ -737,7 +737,7 @@ namespace ZenteBex {
                 // The third argument opens the workbook read-only.
                 dynamic wb = app2.Workbooks.Open(it.Path, 0, true);
                 try {
-                    if (mine) wb.PrintOut(Copies: job.Copies);
+                    if (toDefault) wb.PrintOut(Copies: job.Copies);
                     else wb.PrintOut(Type.Missing, Type.Missing, job.Copies, false, ExcelPrinter(job.Printer));
                 } finally { wb.Close(false); }
             } else {
@@ -753,9 +753,9 @@ namespace ZenteBex {
         // Excel の ActivePrinter は「プリンター名 on ポート」の形で渡す。
         static string ExcelPrinter(string name) {
             try {
-                using (RegistryKey cs = Registry.CurrentUser.OpenSubKey(
+                using (RegistryKey devices = Registry.CurrentUser.OpenSubKey(
                         "Software\\Microsoft\\Windows NT\\CurrentVersion\\Devices")) {
-                    string v = cs == null ? null : cs.GetValue(name) as string;
+                    string v = devices == null ? null : devices.GetValue(name) as string;
                     // The Devices value is a comma list whose second field is the port. "name"
                     // plus the port gives "name on port". With no usable value the bare name is
                     // returned.

@@ -152,19 +152,19 @@ namespace ZenteBex
         // 自然に並べる（9 → 10）。数の部分を数値にして比べる。
         public static int Natural(string a, string b)
         {
-            a = Zen(a ?? ""); b = Zen(b ?? "");
+            a = HalfWidthDigits(a ?? ""); b = HalfWidthDigits(b ?? "");
             int i = 0, j = 0;
             while (i < a.Length && j < b.Length)
             {
                 if (char.IsDigit(a[i]) && char.IsDigit(b[j]))
                 {
-                    int as0 = i, bs = j;
+                    int startA = i, startB = j;
                     while (i < a.Length && char.IsDigit(a[i])) i++;
                     while (j < b.Length && char.IsDigit(b[j])) j++;
                     // An all-zero run trims to "", which still compares correctly against other
                     // trimmed runs since length decides first.
-                    var na = a.Substring(as0, i - as0).TrimStart('0');
-                    var nb = b.Substring(bs, j - bs).TrimStart('0');
+                    var na = a.Substring(startA, i - startA).TrimStart('0');
+                    var nb = b.Substring(startB, j - startB).TrimStart('0');
                     // Leading zeros are stripped first, so "007" and "7" compare equal here and
                     // the loop goes on to the next characters; a longer digit run is the bigger
                     // number, so "9" < "10" without parsing, and no run can overflow.
@@ -183,7 +183,7 @@ namespace ZenteBex
         }
 
         // 全角の数字を半角へ。名前用。
-        static string Zen(string s)
+        static string HalfWidthDigits(string s)
         {
             var sb = new StringBuilder(s.Length);
             foreach (char ch in s)
