@@ -202,8 +202,7 @@ namespace ZenteBex {
             head.Controls.Add(sendto);
             head.Controls.Add(support);
             // 帯の左のラベルを最前面に
-            var bandLabel = head.Controls.OfType<Label>().First();
-            bandLabel.BringToFront();
+            head.Controls.OfType<Label>().First().BringToFront();
 
             // 操作欄（上段）
             var top = new FlowLayoutPanel {
@@ -255,8 +254,7 @@ namespace ZenteBex {
             lv.Columns.Add("", 220);
 
             foreach (string s in PrinterSettings.InstalledPrinters) printer.Items.Add(s);
-            string def = new PrinterSettings().PrinterName;
-            LoadConf(def);
+            LoadConf(new PrinterSettings().PrinterName);
 
             lv.DragEnter += DEnter;
             lv.DragDrop += Drop;
@@ -561,8 +559,7 @@ namespace ZenteBex {
                     DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), it.Path, Logic.KindName(it.Kind),
                     it.Pages > 0 ? it.Pages.ToString() : "", job.Copies.ToString(), job.Printer, st.Substring(2)
                 });
-                string r = st;
-                Ui(delegate { it.State = r; Fill(); });
+                Ui(delegate { it.State = st; Fill(); });
             }
             QuitOffice(job);
             if (ng > 0 && !stop) Ui(delegate {
@@ -708,7 +705,7 @@ namespace ZenteBex {
 
         bool Office(Job job, Item it, string app) {
             // アプリ1つを使い回す
-            object a;
+            dynamic a;
             try {
                 if (app == "Word")
                     a = job.Word = job.Word ?? Activator.CreateInstance(Type.GetTypeFromProgID("Word.Application"));
@@ -719,29 +716,28 @@ namespace ZenteBex {
             } catch (Exception) { return false; }
             // ふだん使うプリンター以外は、既定の書き換えを避けて印刷先だけ切り替える
             bool toDefault = job.Printer == new PrinterSettings().PrinterName;
-            dynamic app2 = a;
             if (app == "Word") {
-                app2.Visible = false;
-                app2.DisplayAlerts = 0;
+                a.Visible = false;
+                a.DisplayAlerts = 0;
                 // DoNotSetAsSysDefault switches Word's printer without changing the Windows
                 // default printer.
-                if (!toDefault) app2.WordBasic.FilePrintSetup(Printer: job.Printer, DoNotSetAsSysDefault: 1);
+                if (!toDefault) a.WordBasic.FilePrintSetup(Printer: job.Printer, DoNotSetAsSysDefault: 1);
                 // The third argument opens the file read-only.
-                dynamic doc = app2.Documents.Open(it.Path, false, true, false);
+                dynamic doc = a.Documents.Open(it.Path, false, true, false);
                 // The document is always closed without saving, even when printing throws.
                 try { doc.PrintOut(false, false, 0, "", "", "", 0, job.Copies); }
                 finally { doc.Close(false); }
             } else if (app == "Excel") {
-                app2.Visible = false;
-                app2.DisplayAlerts = false;
+                a.Visible = false;
+                a.DisplayAlerts = false;
                 // The third argument opens the workbook read-only.
-                dynamic wb = app2.Workbooks.Open(it.Path, 0, true);
+                dynamic wb = a.Workbooks.Open(it.Path, 0, true);
                 try {
                     if (toDefault) wb.PrintOut(Copies: job.Copies);
                     else wb.PrintOut(Type.Missing, Type.Missing, job.Copies, false, ExcelPrinter(job.Printer));
                 } finally { wb.Close(false); }
             } else {
-                dynamic pres = app2.Presentations.Open(it.Path, -1, 0, 0);
+                dynamic pres = a.Presentations.Open(it.Path, -1, 0, 0);
                 try {
                     pres.PrintOptions.ActivePrinter = job.Printer;
                     pres.PrintOut(Type.Missing, Type.Missing, "", job.Copies);

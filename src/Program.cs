@@ -198,13 +198,11 @@ namespace ZenteBex
             {
                 if (k == Kind.Image)
                 {
-                    if (Path.GetExtension(path).ToLowerInvariant().StartsWith(".tif")) return 1;
                     return 1;
                 }
                 if (k == Kind.Pdf)
                 {
-                    var b = read(path);
-                    string s = Encoding.ASCII.GetString(b);
+                    string s = Encoding.ASCII.GetString(read(path));
                     // The lookahead keeps "/Type /Pages" (the page tree node) from being counted
                     // as a page.
                     int n = Regex.Matches(s, @"/Type\s*/Page(?![a-zA-Z])").Count;
@@ -321,7 +319,7 @@ namespace ZenteBex
             if (how == 0) outp.Sort((a, b) => { int c = Natural(name(a), name(b)); return c != 0 ? c : added(a) - added(b); });
             else if (how == 1) outp.Sort((a, b) => { int c = date(a).CompareTo(date(b)); return c != 0 ? c : added(a) - added(b); });
             else if (how == 2) outp.Sort((a, b) => added(a) - added(b));
-            else outp.Sort((a, b) => { int c = ((int)kind(a)).CompareTo((int)kind(b)); return c != 0 ? c : Natural(name(a), name(b)); });
+            else outp.Sort((a, b) => { int c = kind(a).CompareTo(kind(b)); return c != 0 ? c : Natural(name(a), name(b)); });
             return outp;
         }
     }
