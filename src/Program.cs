@@ -14,7 +14,7 @@ namespace ZenteBex
     static class Program
     {
         [DllImport("user32.dll", CharSet=CharSet.Unicode)]
-        static extern bool SetProcessDpiAwarenessContext(IntPtr new_value);
+        static extern bool SetProcessDpiAwarenessContext(IntPtr value);
         [DllImport("kernel32.dll", SetLastError=true)]
         static extern bool SetProcessWorkingSetSize(IntPtr proc, IntPtr min, IntPtr max);
 
