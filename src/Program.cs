@@ -319,7 +319,7 @@ namespace ZenteBex
             if (how == 0) outp.Sort((a, b) => { int c = Natural(name(a), name(b)); return c != 0 ? c : added(a) - added(b); });
             else if (how == 1) outp.Sort((a, b) => { int c = date(a).CompareTo(date(b)); return c != 0 ? c : added(a) - added(b); });
             else if (how == 2) outp.Sort((a, b) => added(a) - added(b));
-            else outp.Sort((a, b) => { int c = kind(a).CompareTo(kind(b)); return c != 0 ? c : Natural(name(a), name(b)); });
+            else outp.Sort((a, b) => { int c = ((int)kind(a)).CompareTo((int)kind(b)); return c != 0 ? c : Natural(name(a), name(b)); });
             return outp;
         }
     }
