@@ -233,7 +233,7 @@ namespace ZenteBex.Tests
         [Fact]
         public void TextAndPdfsReachTheCupsQueue()
         {
-            string name = "j6-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string name = "queue-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             string outDir = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "PDF");
             Func<string[]> made = () => Directory.Exists(outDir) ? Directory.GetFiles(outDir) : new string[0];
             string[] before = made();
